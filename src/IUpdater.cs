@@ -1,0 +1,41 @@
+using System;
+
+namespace UpdateManager
+{
+  /// <summary>
+  /// Contract for an updater that checks a server for a newer version, then downloads and unpacks
+  /// the package, reporting progress and each outcome through events.
+  /// </summary>
+  public interface IUpdater
+  {
+    UpdateResponse CheckForUpdate(string version);
+    UpdateResponse CheckForUpdate(string version, string os);
+    UpdateResponse CheckForUpdate(string version, string os, string language);
+    /// <summary>
+    /// Progress is read through GetDownloadPercent and ProgressChanged.
+    /// </summary>
+    void StartDownload();
+    void StartDownload(string localFolder);
+    void CancelDownload();
+    int GetDownloadPercent();
+    
+    string GetLocalDownloadedFileName();
+    string GetLocalDownloadFolder();
+    string GetLocalDownloadedFullFileName();
+
+    event EventHandler DownloadStarted;
+    event EventHandler DownloadSucceeded;
+    event EventHandler DownloadCancelled;
+    /// <summary>
+    /// Failures of download and of unpacking arrive on separate events.
+    /// </summary>
+    event FailEventHandler FileDownloadFailed;
+
+    event EventHandler UnzipStarted;
+    event EventHandler UnzipSucceeded;
+    event EventHandler UnzipCancelled;
+    event FailEventHandler FileUnzipFailed;
+
+    event EventHandler ProgressChanged;
+  }
+}
