@@ -6,7 +6,7 @@ namespace UpdateManager
   /// Contract for an updater that checks a server for a newer version, then downloads and unpacks
   /// the package, reporting progress and each outcome through events.
   /// </summary>
-  public interface IUpdater
+  public partial interface IUpdater
   {
     UpdateResponse CheckForUpdate(string version);
     UpdateResponse CheckForUpdate(string version, string os);
@@ -22,20 +22,5 @@ namespace UpdateManager
     string GetLocalDownloadedFileName();
     string GetLocalDownloadFolder();
     string GetLocalDownloadedFullFileName();
-
-    event EventHandler DownloadStarted;
-    event EventHandler DownloadSucceeded;
-    event EventHandler DownloadCancelled;
-    /// <summary>
-    /// Failures of download and of unpacking arrive on separate events.
-    /// </summary>
-    event FailEventHandler FileDownloadFailed;
-
-    event EventHandler UnzipStarted;
-    event EventHandler UnzipSucceeded;
-    event EventHandler UnzipCancelled;
-    event FailEventHandler FileUnzipFailed;
-
-    event EventHandler ProgressChanged;
   }
 }

@@ -40,7 +40,7 @@ namespace UpdateManager
     /// <summary>
     /// The interface for the updater object
     /// </summary>
-    interface IUpdater
+    partial interface IUpdater
     {
         #region events
 
