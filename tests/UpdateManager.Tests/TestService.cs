@@ -1,6 +1,8 @@
 using System.Configuration;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using UpdateServer;
 using Xunit;
 
 // The tests share the config file that the test host reads, so they run one at a time.
@@ -9,10 +11,23 @@ using Xunit;
 namespace UpdateManager.Tests
 {
     /// <summary>
-    /// Points the test host's config, which Updater reads, at an update service on this machine.
+    /// Starts the stand-in update service in-process on a free port, and points the test host's config,
+    /// which Updater reads, at it.
     /// </summary>
     static class TestService
     {
+        public const string Id = "42";
+        public const string Version = "1.2.0";
+
+        public static UpdateService Start(string id, string zipPath, TextWriter log = null)
+        {
+            int port = FreePort();
+            var service = new UpdateService(port, id, Version, zipPath, "http://localhost/readme.txt", "Please update", log ?? TextWriter.Null);
+            service.Start();
+            PointServiceAt(port);
+            return service;
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
