@@ -56,13 +56,14 @@ namespace UpdateServer
         private void Answer(HttpListenerContext context)
         {
             string zipName = Path.GetFileName(zipPath);
-            bool isFile = context.Request.Url.AbsolutePath.StartsWith("/files/");
-            byte[] body;
+            string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
+            Stream body;
             int status;
-            if (isFile)
+            if (path.StartsWith("/files/"))
             {
-                status = Uri.UnescapeDataString(context.Request.Url.AbsolutePath) == "/files/" + zipName ? 200 : 404;
-                body = status == 200 ? File.ReadAllBytes(zipPath) : new byte[0];
+                status = path == "/files/" + zipName ? 200 : 404;
+                body = status == 200 ? File.OpenRead(zipPath) : Stream.Null;
+                context.Response.StatusCode = status;
             }
             else
             {
@@ -76,21 +77,23 @@ namespace UpdateServer
                     release.Add(new XElement("readme", readme));
                 if (alert != null)
                     release.Add(new XElement("alert", alert));
-                body = Encoding.UTF8.GetBytes(new XElement("updates", release).ToString());
+                body = new MemoryStream(Encoding.UTF8.GetBytes(new XElement("updates", release).ToString()));
                 context.Response.ContentType = "text/xml; charset=utf-8";
             }
             log.WriteLine("{0} {1} -> {2}", context.Request.HttpMethod, Uri.UnescapeDataString(context.Request.RawUrl), status);
-            try
+            using (body)
             {
-                context.Response.StatusCode = isFile ? status : 200;
-                context.Response.ContentLength64 = body.Length;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            }
-            catch (Exception)
-            {
-                // The client went away before it read the whole answer.
-                context.Response.Abort();
+                try
+                {
+                    context.Response.ContentLength64 = body.Length;
+                    body.CopyTo(context.Response.OutputStream);
+                    context.Response.Close();
+                }
+                catch (Exception)
+                {
+                    // The client went away before it read the whole answer.
+                    context.Response.Abort();
+                }
             }
         }
 
