@@ -945,7 +945,7 @@ namespace UpdateManager
 
             Exception exConnect = null;
 
-            FileStream fs = new FileStream(localFolder + "\\" + localFileName, FileMode.Create);
+            FileStream fs = new FileStream(GetLocalDownloadedFullFileName(), FileMode.Create);
 
             HttpWebRequest request;
             HttpWebResponse response = null;
@@ -1001,7 +1001,8 @@ namespace UpdateManager
                 if (!bgWorker.CancellationPending)
                     fireEventFromBgw(Event.DownloadSucceeded);
             }
-            fireEventFromBgw(Event.DownloadCancelled);
+            if (bgWorker.CancellationPending)
+                fireEventFromBgw(Event.DownloadCancelled);
         }
 
 
@@ -1031,7 +1032,7 @@ namespace UpdateManager
                     {
                         if (e.FileName.EndsWith(updateFileName))
                         {
-                            updateFileNamePath = e.FileName.Replace("/", "\\");
+                            updateFileNamePath = e.FileName.Replace('/', Path.DirectorySeparatorChar);
                         }
                         count++;
                         m_currentFileProgress = (100 * count / total);
@@ -1049,6 +1050,8 @@ namespace UpdateManager
 
                     if (!bgWorker.CancellationPending)
                         fireEventFromBgw(Event.UnzipSucceeded);
+                    else
+                        fireEventFromBgw(Event.UnzipCancelled);
                 }
 
                 //Delete Zip file after success unzip
@@ -1080,7 +1083,7 @@ namespace UpdateManager
         /// </summary>
         private void cleanUp()
         {
-            string fileInQuestion = localFolder + "\\" + localFileName;
+            string fileInQuestion = GetLocalDownloadedFullFileName();
             if (File.Exists(fileInQuestion))
                 File.Delete(fileInQuestion);
         }
@@ -1227,7 +1230,7 @@ namespace UpdateManager
         /// </summary>
         public void StartDownload()
         {
-            StartDownload(Environment.GetFolderPath(Environment.SpecialFolder.Personal));
+            StartDownload(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create));
         }
 
 
@@ -1247,6 +1250,7 @@ namespace UpdateManager
                 this.localFolder = localFolder;
                 downloadurl = this.UpdateResponse.UpdateUrl;
                 localFileName = this.UpdateResponse.UpdateUrl.Split('/')[this.UpdateResponse.UpdateUrl.Split('/').Length - 1];
+                m_downloadMode = true;
                 IsBusy = true;
             }
         }

@@ -1,5 +1,6 @@
 using System.Configuration;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using UpdateServer;
@@ -26,6 +27,22 @@ namespace UpdateManager.Tests
             service.Start();
             PointServiceAt(port);
             return service;
+        }
+
+        /// <summary>
+        /// Packs setup/setup.bin (300 KB) and setup/readme.txt into folder/zipName.
+        /// </summary>
+        public static string MakeZip(string folder, string zipName)
+        {
+            string content = Path.Combine(folder, "content");
+            Directory.CreateDirectory(Path.Combine(content, "setup"));
+            var setup = new byte[300000];
+            new System.Random(1).NextBytes(setup);
+            File.WriteAllBytes(Path.Combine(content, "setup", "setup.bin"), setup);
+            File.WriteAllText(Path.Combine(content, "setup", "readme.txt"), "readme");
+            string zipPath = Path.Combine(folder, zipName);
+            ZipFile.CreateFromDirectory(content, zipPath);
+            return zipPath;
         }
 
         public static int FreePort()
