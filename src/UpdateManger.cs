@@ -164,6 +164,7 @@ namespace UpdateManager
         private string updateFileNamePath = "";
 
         private bool m_downloadMode = true;
+        private bool m_downloadFailed;
 
         private bool m_disposed;
 
@@ -793,9 +794,9 @@ namespace UpdateManager
         private void bgwDownloader_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             m_busy = false;
-            m_downloadMode = !m_downloadMode;
+            m_downloadMode = !m_downloadMode || m_downloadFailed;
 
-            // After the download step, restart the background worker for the unzip step.
+            // After a successful download step, restart the background worker for the unzip step.
             if (!m_downloadMode && !HasBeenCanceled)
             {
                 IsBusy = true;
@@ -974,33 +975,51 @@ namespace UpdateManager
             }
             else
             {
-                while (m_currentFileProgress < TotalFileSize && !bgWorker.CancellationPending)
+                try
                 {
-                    m_sw.Start();
-
-                    PackageSizeCorrect = response.GetResponseStream().Read(data, 0, PackageSize);
-
-                    m_currentFileProgress = m_currentFileProgress + PackageSizeCorrect;
-                    fireEventFromBgw(Event.ProgressChanged);
-
-                    fs.Write(data, 0, PackageSizeCorrect);
-
-                    sws++;
-                    if (sws >= StopWatchCyclesAmount)
+                    // A ContentLength of -1 means an unknown length: read until the stream ends.
+                    while ((TotalFileSize < 0 || m_currentFileProgress < TotalFileSize) && !bgWorker.CancellationPending)
                     {
-                        m_currentSpeed = (int)(PackageSize * StopWatchCyclesAmount * 1000 / (m_sw.ElapsedMilliseconds + 1));
-                        m_sw.Reset();
-                        sws = 0;
+                        m_sw.Start();
+
+                        PackageSizeCorrect = response.GetResponseStream().Read(data, 0, PackageSize);
+                        if (PackageSizeCorrect == 0)
+                        {
+                            if (TotalFileSize < 0)
+                                break;
+                            throw new EndOfStreamException("The connection closed before the whole file was received.");
+                        }
+
+                        m_currentFileProgress = m_currentFileProgress + PackageSizeCorrect;
+                        fireEventFromBgw(Event.ProgressChanged);
+
+                        fs.Write(data, 0, PackageSizeCorrect);
+
+                        sws++;
+                        if (sws >= StopWatchCyclesAmount)
+                        {
+                            m_currentSpeed = (int)(PackageSize * StopWatchCyclesAmount * 1000 / (m_sw.ElapsedMilliseconds + 1));
+                            m_sw.Reset();
+                            sws = 0;
+                        }
                     }
                 }
-
-                m_sw.Stop();
-                fs.Close();
-                response.Close();
+                catch (Exception ex)
+                {
+                    exConnect = ex;
+                    bgWorker.ReportProgress(1, ex);
+                }
+                finally
+                {
+                    m_sw.Stop();
+                    fs.Close();
+                    response.Close();
+                }
             
-                if (!bgWorker.CancellationPending)
+                if (exConnect == null && !bgWorker.CancellationPending)
                     fireEventFromBgw(Event.DownloadSucceeded);
             }
+            m_downloadFailed = exConnect != null;
             if (bgWorker.CancellationPending)
                 fireEventFromBgw(Event.DownloadCancelled);
         }
@@ -1044,6 +1063,7 @@ namespace UpdateManager
                         catch (Exception ex)
                         {
                             logger.ErrorException("fileExtract", ex);
+                            throw;
                         }
                         fireEventFromBgw(Event.ProgressChanged);
                     }

@@ -87,7 +87,14 @@ namespace UpdateManager.Tests
         public void CancelMidDownloadRemovesThePartialFileAndALaterStartCompletes()
         {
             using (var release = new ManualResetEventSlim())
-            using (ServeHeldBack(zipPath, release, out string url))
+            // All but the first 64 KB are held back until the test has cancelled.
+            using (Serve(zipPath, (response, data) =>
+            {
+                response.ContentLength64 = data.Length;
+                response.OutputStream.Write(data, 0, 65536);
+                release.Wait();
+                response.OutputStream.Write(data, 65536, data.Length - 65536);
+            }, out string url))
             using (TestService.Start(TestService.Id, zipPath))
             using (var updater = new Updater())
             {
@@ -144,7 +151,52 @@ namespace UpdateManager.Tests
 
                 Assert.True(events.WaitFor("FileDownloadFailed", "Completed"));
                 Assert.IsType<WebException>(events.FailureOf("FileDownloadFailed"));
-                Assert.False(events.Raised("DownloadSucceeded"));
+                Assert.False(events.Raised("DownloadSucceeded") || events.Raised("UnzipStarted"));
+            }
+        }
+
+        [Fact]
+        public void ServerThatClosesBeforeTheWholeFileRaisesFileDownloadFailed()
+        {
+            using (Serve(zipPath, (response, data) =>
+            {
+                response.ContentLength64 = data.Length;
+                response.OutputStream.Write(data, 0, 65536);
+                response.Abort();
+            }, out string url))
+            using (TestService.Start(TestService.Id, zipPath))
+            using (var updater = new Updater())
+            {
+                var events = new EventRecorder(updater);
+                updater.CheckForUpdate("1.0.0");
+                updater.UpdateResponse.UpdateUrl = url;
+
+                updater.StartDownload(folder);
+
+                Assert.True(events.WaitFor("FileDownloadFailed", "Completed"));
+                Assert.False(events.Raised("DownloadSucceeded") || events.Raised("UnzipStarted"));
+            }
+        }
+
+        [Fact]
+        public void FileSentWithNoContentLengthIsDownloadedWhole()
+        {
+            using (Serve(zipPath, (response, data) =>
+            {
+                response.SendChunked = true;
+                response.OutputStream.Write(data, 0, data.Length);
+            }, out string url))
+            using (TestService.Start(TestService.Id, zipPath))
+            using (var updater = new Updater())
+            {
+                var events = new EventRecorder(updater);
+                updater.CheckForUpdate("1.0.0");
+                updater.UpdateResponse.UpdateUrl = url;
+
+                updater.StartDownload(folder);
+
+                Assert.True(events.WaitFor("DownloadSucceeded", "UnzipSucceeded", "Completed"));
+                Assert.True(File.Exists(Path.Combine(folder, "setup", "setup.bin")));
             }
         }
 
@@ -163,6 +215,24 @@ namespace UpdateManager.Tests
                 Assert.True(events.WaitFor("DownloadSucceeded", "FileUnzipFailed", "Completed"));
                 Assert.NotNull(events.FailureOf("FileUnzipFailed"));
                 Assert.False(events.Raised("UnzipSucceeded"));
+            }
+        }
+
+        [Fact]
+        public void EntryThatCannotBeExtractedRaisesFileUnzipFailedAndKeepsTheZip()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "setup", "setup.bin"));
+            using (TestService.Start(TestService.Id, zipPath))
+            using (var updater = new Updater())
+            {
+                var events = new EventRecorder(updater);
+                updater.CheckForUpdate("1.0.0");
+
+                updater.StartDownload(folder);
+
+                Assert.True(events.WaitFor("FileUnzipFailed", "Completed"));
+                Assert.False(events.Raised("UnzipSucceeded"));
+                Assert.True(File.Exists(Path.Combine(folder, ZipName)));
             }
         }
 
@@ -190,10 +260,9 @@ namespace UpdateManager.Tests
         }
 
         /// <summary>
-        /// Serves the zip at the returned url, holding back all but its first 64 KB until release is set,
-        /// so that a test can cancel while the download is under way.
+        /// Serves the zip at the returned url, each request answered by send(response, zip bytes).
         /// </summary>
-        private static HttpListener ServeHeldBack(string zipPath, ManualResetEventSlim release, out string url)
+        private static HttpListener Serve(string zipPath, Action<HttpListenerResponse, byte[]> send, out string url)
         {
             int port = TestService.FreePort();
             var listener = new HttpListener();
@@ -207,13 +276,9 @@ namespace UpdateManager.Tests
                     HttpListenerContext context = await listener.GetContextAsync();
                     _ = Task.Run(() =>
                     {
-                        byte[] data = File.ReadAllBytes(zipPath);
                         try
                         {
-                            context.Response.ContentLength64 = data.Length;
-                            context.Response.OutputStream.Write(data, 0, 65536);
-                            release.Wait();
-                            context.Response.OutputStream.Write(data, 65536, data.Length - 65536);
+                            send(context.Response, File.ReadAllBytes(zipPath));
                             context.Response.Close();
                         }
                         catch (Exception)
