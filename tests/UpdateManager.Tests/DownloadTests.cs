@@ -98,10 +98,7 @@ namespace UpdateManager.Tests
             using (TestService.Start(TestService.Id, zipPath))
             using (var updater = new Updater())
             {
-                var events = new EventRecorder(updater);
-                updater.CheckForUpdate("1.0.0");
-                updater.UpdateResponse.UpdateUrl = url;
-                updater.StartDownload(folder);
+                var events = StartDownloadFrom(updater, url);
                 Assert.True(events.WaitFor("DownloadStarted", "ProgressChanged"));
 
                 updater.CancelDownload();
@@ -167,11 +164,7 @@ namespace UpdateManager.Tests
             using (TestService.Start(TestService.Id, zipPath))
             using (var updater = new Updater())
             {
-                var events = new EventRecorder(updater);
-                updater.CheckForUpdate("1.0.0");
-                updater.UpdateResponse.UpdateUrl = url;
-
-                updater.StartDownload(folder);
+                var events = StartDownloadFrom(updater, url);
 
                 Assert.True(events.WaitFor("FileDownloadFailed", "Completed"));
                 Assert.False(events.Raised("DownloadSucceeded") || events.Raised("UnzipStarted"));
@@ -189,11 +182,7 @@ namespace UpdateManager.Tests
             using (TestService.Start(TestService.Id, zipPath))
             using (var updater = new Updater())
             {
-                var events = new EventRecorder(updater);
-                updater.CheckForUpdate("1.0.0");
-                updater.UpdateResponse.UpdateUrl = url;
-
-                updater.StartDownload(folder);
+                var events = StartDownloadFrom(updater, url);
 
                 Assert.True(events.WaitFor("DownloadSucceeded", "UnzipSucceeded", "Completed"));
                 Assert.True(File.Exists(Path.Combine(folder, "setup", "setup.bin")));
@@ -257,6 +246,18 @@ namespace UpdateManager.Tests
                 HasBeenDisposed = true;
                 base.Dispose(disposing);
             }
+        }
+
+        /// <summary>
+        /// Checks for the update, points its url at url and starts the download into the test's folder.
+        /// </summary>
+        private EventRecorder StartDownloadFrom(Updater updater, string url)
+        {
+            var events = new EventRecorder(updater);
+            updater.CheckForUpdate("1.0.0");
+            updater.UpdateResponse.UpdateUrl = url;
+            updater.StartDownload(folder);
+            return events;
         }
 
         /// <summary>
