@@ -923,7 +923,7 @@ namespace UpdateManager
         /// <param name="eventName"></param>
         private void fireEventFromBgw(Event eventName)
         {
-            bgWorker.ReportProgress(0, eventName);
+            bgWorker.ReportProgress((int)InvokeType.EventRaiser, eventName);
         }
 
 
@@ -971,7 +971,7 @@ namespace UpdateManager
             if (exConnect != null)
             {
                 fs.Close();
-                bgWorker.ReportProgress(1, exConnect);
+                bgWorker.ReportProgress((int)InvokeType.FileDownloadFailedRaiser, exConnect);
             }
             else
             {
@@ -1007,7 +1007,7 @@ namespace UpdateManager
                 catch (Exception ex)
                 {
                     exConnect = ex;
-                    bgWorker.ReportProgress(1, ex);
+                    bgWorker.ReportProgress((int)InvokeType.FileDownloadFailedRaiser, ex);
                 }
                 finally
                 {
@@ -1093,7 +1093,7 @@ namespace UpdateManager
 
             if (exUnzip != null)
             {
-                bgWorker.ReportProgress(2, exUnzip);
+                bgWorker.ReportProgress((int)InvokeType.FileUnzipFailedRaiser, exUnzip);
             }
         }
 
