@@ -939,10 +939,10 @@ namespace UpdateManager
             
             byte[] data = new byte[PackageSize];
 
-            int PackageSizeCorrect;
-            Stopwatch m_sw = new Stopwatch();
+            int bytesRead;
+            Stopwatch stopwatch = new Stopwatch();
 
-            int sws = 0;
+            int stopwatchCycles = 0;
 
             Exception exConnect = null;
 
@@ -980,27 +980,27 @@ namespace UpdateManager
                     // A ContentLength of -1 means an unknown length: read until the stream ends.
                     while ((TotalFileSize < 0 || m_currentFileProgress < TotalFileSize) && !bgWorker.CancellationPending)
                     {
-                        m_sw.Start();
+                        stopwatch.Start();
 
-                        PackageSizeCorrect = response.GetResponseStream().Read(data, 0, PackageSize);
-                        if (PackageSizeCorrect == 0)
+                        bytesRead = response.GetResponseStream().Read(data, 0, PackageSize);
+                        if (bytesRead == 0)
                         {
                             if (TotalFileSize < 0)
                                 break;
                             throw new EndOfStreamException("The connection closed before the whole file was received.");
                         }
 
-                        m_currentFileProgress = m_currentFileProgress + PackageSizeCorrect;
+                        m_currentFileProgress = m_currentFileProgress + bytesRead;
                         fireEventFromBgw(Event.ProgressChanged);
 
-                        fs.Write(data, 0, PackageSizeCorrect);
+                        fs.Write(data, 0, bytesRead);
 
-                        sws++;
-                        if (sws >= StopWatchCyclesAmount)
+                        stopwatchCycles++;
+                        if (stopwatchCycles >= StopWatchCyclesAmount)
                         {
-                            m_currentSpeed = (int)(PackageSize * StopWatchCyclesAmount * 1000 / (m_sw.ElapsedMilliseconds + 1));
-                            m_sw.Reset();
-                            sws = 0;
+                            m_currentSpeed = (int)(PackageSize * StopWatchCyclesAmount * 1000 / (stopwatch.ElapsedMilliseconds + 1));
+                            stopwatch.Reset();
+                            stopwatchCycles = 0;
                         }
                     }
                 }
@@ -1011,7 +1011,7 @@ namespace UpdateManager
                 }
                 finally
                 {
-                    m_sw.Stop();
+                    stopwatch.Stop();
                     fs.Close();
                     response.Close();
                 }
@@ -1042,12 +1042,12 @@ namespace UpdateManager
             {
                 string zipfile = GetLocalDownloadedFullFileName();
 
-                using (ZipFile zip1 = Ionic.Zip.ZipFile.Read(zipfile))
+                using (ZipFile zip = ZipFile.Read(zipfile))
                 {
 
-                    int total = zip1.Count;
+                    int total = zip.Count;
                     int count = 0;
-                    foreach (ZipEntry e in zip1)
+                    foreach (ZipEntry e in zip)
                     {
                         if (e.FileName.EndsWith(updateFileName))
                         {
@@ -1166,11 +1166,11 @@ namespace UpdateManager
 
             string updater_ServiceUrl = ConfigurationManager.AppSettings.Get("Updater_ServiceUrl");
             string updater_Id = ConfigurationManager.AppSettings.Get("Updater_Id");
-            string updater_TypeU = ConfigurationManager.AppSettings.Get("Updater_Type");
+            string updater_Type = ConfigurationManager.AppSettings.Get("Updater_Type");
             string updater_SWID = ConfigurationManager.AppSettings.Get("Updater_SWID");
 
             string url = String.Format("{0}/?id={1}&type={2}&swid={3}&ver={4}&os={5}&swlang={6}",
-                    updater_ServiceUrl, updater_Id, updater_TypeU, updater_SWID, version, os, language);
+                    updater_ServiceUrl, updater_Id, updater_Type, updater_SWID, version, os, language);
 
             //<updates>
             //<release>
