@@ -746,7 +746,7 @@ namespace UpdateManager
         /// </summary>
         private void init()
         {
-            //Initialize background threat
+            //Initialize background thread
             bgWorker.WorkerReportsProgress = true;
             bgWorker.WorkerSupportsCancellation = true;
             bgWorker.DoWork += new DoWorkEventHandler(bgwDownloader_DoWork);
@@ -901,17 +901,15 @@ namespace UpdateManager
             fireEventFromBgw(Event.CalculationFileSizesStarted);
 
             m_totalSize = 0;
+            try
             {
-                try
-                {
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(downloadurl);
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(downloadurl);
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-                    m_totalSize += response.ContentLength;
-                    response.Close();
-                }
-                catch (Exception) { }
+                m_totalSize += response.ContentLength;
+                response.Close();
             }
+            catch (Exception) { }
 
             fireEventFromBgw(Event.FileSizesCalculationComplete);
         }
