@@ -749,9 +749,9 @@ namespace UpdateManager
             //Initialize background thread
             bgWorker.WorkerReportsProgress = true;
             bgWorker.WorkerSupportsCancellation = true;
-            bgWorker.DoWork += new DoWorkEventHandler(bgwDownloader_DoWork);
-            bgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bgwDownloader_RunWorkerCompleted);
-            bgWorker.ProgressChanged += new ProgressChangedEventHandler(bgwDownloader_ProgressChanged);
+            bgWorker.DoWork += new DoWorkEventHandler(bgWorker_DoWork);
+            bgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bgWorker_RunWorkerCompleted);
+            bgWorker.ProgressChanged += new ProgressChangedEventHandler(bgWorker_ProgressChanged);
         }
 
 
@@ -760,7 +760,7 @@ namespace UpdateManager
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void bgwDownloader_DoWork(object sender, DoWorkEventArgs e)
+        private void bgWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             calculateFilesSize();
 
@@ -791,7 +791,7 @@ namespace UpdateManager
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void bgwDownloader_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void bgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             m_busy = false;
             m_downloadMode = !m_downloadMode || m_downloadFailed;
@@ -827,7 +827,7 @@ namespace UpdateManager
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void bgwDownloader_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private void bgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             switch ((InvokeType)e.ProgressPercentage)
             {
