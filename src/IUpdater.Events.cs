@@ -57,7 +57,7 @@ namespace UpdateManager
         /// </summary>
         event EventHandler Canceled;
         /// <summary>
-        /// Triggetered when a request is sent to the background worker to cancel
+        /// Triggered when a request is sent to the background worker to cancel
         /// </summary>
         event EventHandler CancelRequested;
         /// <summary>

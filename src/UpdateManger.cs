@@ -88,11 +88,11 @@ namespace UpdateManager
         public enum status
         {
             /// <summary>
-            /// 200 - Update Avaible
+            /// 200 - Update Available
             /// </summary>
             UPDATE_AVAILABLE = 200,
             /// <summary>
-            /// 300 - No updated needed
+            /// 300 - No update needed
             /// </summary>
             UPDATE_NOT_REQUIRED = 300,
             /// <summary>
@@ -823,7 +823,7 @@ namespace UpdateManager
 
 
         /// <summary>
-        /// This method is performed the background worker changes it's progress.
+        /// This method is performed when the background worker changes its progress.
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
@@ -1024,7 +1024,7 @@ namespace UpdateManager
 
 
         /// <summary>
-        /// This method is used to upzip the downloaded file
+        /// This method is used to unzip the downloaded file
         /// </summary>
         private void unzipFile()
         {
@@ -1285,7 +1285,7 @@ namespace UpdateManager
         }
 
         /// <summary>
-        /// Returns this level of donload
+        /// Returns this level of download
         /// </summary>
         /// <returns>Download progress percentage</returns>
         public int GetDownloadPercent()
@@ -1359,7 +1359,7 @@ namespace UpdateManager
     }
 
     /// <summary>
-    /// Delegate to report asynchronuous download failure.
+    /// Delegate to report asynchronous download failure.
     /// </summary>
     /// <param name="sender">The updater that send the report.</param>
     /// <param name="ex">The exception that is responsible for the failure.</param>
